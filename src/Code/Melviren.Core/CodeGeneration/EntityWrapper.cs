@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using EntityCodeReader = Melviren.Core.CodeGeneration.EntityCodeReader;
+
+namespace Melviren.Core.CodeGeneration
+{
+    public class EntityWrapperWriter
+    {
+        private const string c_entityTemplate = @"namespace {entitynamespace}
+{
+    /// <summary>
+    /// Gives direct read access to the {entityname} data entity, through the project.
+    /// {entitydoc}
+    /// </summary>
+    {generatedattr}
+    public class {readerclassname}
+    {
+        /// <summary>
+        /// The type string corresponding to the Cell data entity.
+        /// </summary>
+        public const string TypeString = ""{entityname}"";
+
+        #region Object style
+
+        /// <summary>
+        /// The entity represented by the object.
+        /// </summary>
+        protected readonly DataReference _entity;
+        private readonly IReadDataModel _project;
+
+        /// <summary>
+        /// Constructs a new {readerclassname}, giving read-only access 
+        /// to the {entityname} entity's properties through the project interface.
+        /// </summary>
+        public {readerclassname}(DataReference entityReference, IReadDataModel project)
+        {
+            if (entityReference.Type != TypeString)
+            {
+                throw new ArgumentException(""entityReference"", ""Expected entity of type "" + TypeString + "", got "" + entityReference.DataIdentifier.ToString());
+            }
+            _entity = entityReference;
+            _project = project;
+        }
+
+        {readonlygetters}
+
+        #endregion
+
+        #region static convenience methods
+
+        {staticgetsetmethods}
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Gives direct read-write access to the {entityname} data entity, through the project.
+    /// {entitydoc}
+    /// </summary>
+    {generatedattr}
+    public class {writerclassname} : {readerclassname}
+    {
+        #region Object style
+
+        private readonly Project _project;
+
+        /// <summary>
+        /// Constructs a new {writerclassname}, giving read-write access 
+        /// to the {entityname} entity's properties through the project interface.
+        /// </summary>
+        public {writerclassname}(DataReference entityReference, Project project)
+            : base(entityReference, project)
+        {
+            _project = project;
+        }
+
+        {writablegettersetters}
+
+        #endregion
+    }
+
+    /// <summary>
+    /// The names of the properties in the {entityname} data entity.
+    /// </summary>
+    {generatedattr}
+    public static class {propertyclassname}
+    {
+        {propertynames}
+    }
+}
+";
+        private const string c_readonlyGetterTemplate = @"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for read access.
+        /// </summary>
+        public {type} {name}
+        {
+            get
+            {
+                return ({type})_project.GetProperty(_entity, ""{name}"");
+            }
+        }
+";
+        private const string c_staticGetSetTemplate = @"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for read access.
+        /// </summary>
+        public static {type} Get{name}(DataReference entity, IReadDataModel project)
+        {
+            return (new {readerclassname}(entity, project)).{name};
+        }
+        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for write access.
+        /// </summary>
+        public static void Set{name}(DataReference entity, {type} {name}, Project project)
+        {
+            (new {writerclassname}(entity, project)).{name} = {name};
+        }
+";
+        private const string c_writableProperty = @"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked appropriately.
+        /// </summary>
+        public new {type} {name}
+        {
+            get
+            {
+                return base.{name};
+            }
+            set
+            {
+                Dictionary<string, object> props = new Dictionary<string, object>();
+                props.Add(""{name}"", value);
+                _project.SetProperties(_entity, props);
+            }
+        }
+";
+        private const string c_propertyname = @"        /// <summary>
+        /// {propertydoc}
+        /// </summary>
+        public const string {name} = ""{name}"";
+";
+        private readonly TextWriter _writer;
+
+        public EntityWrapperWriter(TextWriter writer)
+        {
+            _writer = writer;
+        }
+        public void WriteWrappers(IEnumerable<EntityCodeReader.Details> entities)
+        {
+            WriteFileHeader();
+            foreach (EntityCodeReader.Details e in entities)
+            {
+                WriteEntity(e);
+            }
+            WriteFileFooter();
+        }
+
+        private void WriteFileHeader()
+        {
+            _writer.WriteLine(
+@"// Generated code
+// DO NOT EDIT
+// <auto-generated />
+
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Melviren.Core.DataSpecs;
+using Melviren.Core.DataModel;
+using Melviren.Core.DataModel.ProjectSystem;
+using Melviren.Core.Units;
+
+");
+        }
+
+        private void WriteEntity(EntityCodeReader.Details entity)
+        {
+            Dictionary<string, string> standardReplacements = new Dictionary<string, string>();
+            standardReplacements.Add("entitynamespace", entity.Namespace);
+            standardReplacements.Add("readerclassname", entity.EntityName + "EntityReader");
+            standardReplacements.Add("writerclassname", entity.EntityName + "EntityWriter");
+            standardReplacements.Add("propertyclassname", entity.EntityName + "EntityProperties");
+            standardReplacements.Add("entityname", entity.EntityName);
+            standardReplacements.Add("generatedattr",
+                "[System.CodeDom.Compiler.GeneratedCode(\"Melviren.Core.CodeGeneration\", \"0\")]");
+            if (entity.ClassDocSummary != null)
+            {
+                standardReplacements.Add("entitydoc", entity.ClassDocSummary.Replace("<summary>", "").Replace("</summary>", ""));
+            }
+            else
+            {
+                standardReplacements.Add("entitydoc", "");
+            }
+            StringTemplateFiller templ = new StringTemplateFiller(c_entityTemplate);
+            templ.Replace(standardReplacements);
+            
+            foreach (EntityCodeReader.PropertyInfo prop in entity.Properties)
+            {
+                AddPropertyMethods(prop, templ, standardReplacements);
+            }
+            
+            templ.Replace("readonlygetters", "");
+            templ.Replace("staticgetsetmethods", "");
+            templ.Replace("writablegettersetters", "");
+            templ.Replace("propertynames", "");
+
+            _writer.Write(templ.ToString());
+        }
+
+        private void AddPropertyMethods(EntityCodeReader.PropertyInfo prop, StringTemplateFiller templ,
+            Dictionary<string, string> standardReplacements)
+        {
+            Dictionary<string, string> thisReplacements = new Dictionary<string,string>(standardReplacements);
+            thisReplacements.Add("type", typeFor(prop.Type));
+            thisReplacements.Add("name", prop.Name);
+            if (prop.DocString != null)
+            {
+                thisReplacements.Add("propertydoc", prop.DocString.Replace("<summary>", "").Replace("</summary>", ""));
+            }
+            else
+            {
+                thisReplacements.Add("propertydoc", "");
+            }
+
+            StringTemplateFiller tempGetter = new StringTemplateFiller(c_readonlyGetterTemplate);
+            tempGetter.Replace(thisReplacements);
+            templ.InsertLineBefore("readonlygetters", tempGetter.ToString());
+
+            StringTemplateFiller tempGetSet = new StringTemplateFiller(c_staticGetSetTemplate);
+            tempGetSet.Replace(thisReplacements);
+            templ.InsertLineBefore("staticgetsetmethods", tempGetSet.ToString());
+
+            StringTemplateFiller tempWritable = new StringTemplateFiller(c_writableProperty);
+            tempWritable.Replace(thisReplacements);
+            templ.InsertLineBefore("writablegettersetters", tempWritable.ToString());
+            
+            StringTemplateFiller tempPropertyName = new StringTemplateFiller(c_propertyname);
+            tempPropertyName.Replace(thisReplacements);
+            templ.InsertLineBefore("propertynames", tempPropertyName.ToString());
+        }
+        private void WriteFileFooter()
+        {
+        }
+        private string typeFor(string origType)
+        {
+            if (KnownTypeIdentifier.IsKnownType(origType))
+            {
+                return origType;
+            }
+            else
+            {
+                return "object";
+            }
+        }
+    }
+}

@@ -1,0 +1,275 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Melmedex.Core.CodeGeneration
+{
+    public class EntityWrapperWriter
+    {
+        #region Entity Template text
+
+        private readonly TextWriter _writer;
+
+        const string c_entityTemplate =
+@"namespace {entitynamespace}
+{
+    /// <summary>
+    /// Gives direct read access to the {entityname} data entity, through the project.
+    /// {entitydoc}
+    /// </summary>
+    {generatedattr}
+    public class {readerclassname}
+    {
+        /// <summary>
+        /// The type string corresponding to the Cell data entity.
+        /// </summary>
+        public const string TypeString = ""{entityname}"";
+
+        #region Object style
+
+        /// <summary>
+        /// The entity represented by the object.
+        /// </summary>
+        protected readonly DataReference _entity;
+        private readonly IReadDataModel _project;
+
+        /// <summary>
+        /// Constructs a new {readerclassname}, giving read-only access 
+        /// to the {entityname} entity's properties through the project interface.
+        /// </summary>
+        public {readerclassname}(DataReference entityReference, IReadDataModel project)
+        {
+            if (entityReference.Type != TypeString)
+            {
+                throw new ArgumentException(""entityReference"", ""Expected entity of type "" + TypeString + "", got "" + entityReference.DataIdentifier.ToString());
+            }
+            _entity = entityReference;
+            _project = project;
+        }
+
+        {readonlygetters}
+
+        #endregion
+
+        #region static convenience methods
+
+        {staticgetsetmethods}
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Gives direct read-write access to the {entityname} data entity, through the project.
+    /// {entitydoc}
+    /// </summary>
+    {generatedattr}
+    public class {writerclassname} : {readerclassname}
+    {
+        #region Object style
+
+        private readonly Project _project;
+
+        /// <summary>
+        /// Constructs a new {writerclassname}, giving read-write access 
+        /// to the {entityname} entity's properties through the project interface.
+        /// </summary>
+        public {writerclassname}(DataReference entityReference, Project project)
+            : base(entityReference, project)
+        {
+            _project = project;
+        }
+
+        {writablegettersetters}
+
+        #endregion
+    }
+
+    /// <summary>
+    /// The names of the properties in the {entityname} data entity.
+    /// </summary>
+    {generatedattr}
+    public static class {propertyclassname}
+    {
+        {propertynames}
+    }
+}
+";
+
+        const string c_readonlyGetterTemplate =
+@"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for read access.
+        /// </summary>
+        public {type} {name}
+        {
+            get
+            {
+                return ({type})_project.GetProperty(_entity, ""{name}"");
+            }
+        }
+";
+        const string c_staticGetSetTemplate =
+@"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for read access.
+        /// </summary>
+        public static {type} Get{name}(DataReference entity, IReadDataModel project)
+        {
+            return (new {readerclassname}(entity, project)).{name};
+        }
+        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked for write access.
+        /// </summary>
+        public static void Set{name}(DataReference entity, {type} {name}, Project project)
+        {
+            (new {writerclassname}(entity, project)).{name} = {name};
+        }
+";
+
+        const string c_writableProperty =
+@"        /// <summary>
+        /// {propertydoc}
+        /// The container must be locked appropriately.
+        /// </summary>
+        public new {type} {name}
+        {
+            get
+            {
+                return base.{name};
+            }
+            set
+            {
+                Dictionary<string, object> props = new Dictionary<string, object>();
+                props.Add(""{name}"", value);
+                _project.SetProperties(_entity, props);
+            }
+        }
+";
+
+        const string c_propertyname =
+@"        /// <summary>
+        /// {propertydoc}
+        /// </summary>
+        public const string {name} = ""{name}"";
+";
+
+        #endregion
+
+
+        public EntityWrapperWriter(TextWriter writer)
+        {
+            _writer = writer;
+        }
+
+        public void WriteWrappers(IEnumerable<EntityCodeReader.Details> entities)
+        {
+            WriteFileHeader();
+            foreach (EntityCodeReader.Details details in entities) {
+                WriteEntity(details);
+            }
+            WriteFileFooter();
+
+        }
+
+        private void WriteFileHeader()
+        {
+            _writer.WriteLine(
+@"// Generated code
+// DO NOT EDIT
+// <auto-generated />
+
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Melmedex.Core.DataSpecs;
+using Melmedex.Core.DataModel;
+using Melmedex.Core.DataModel.ProjectSystem;
+using Melmedex.Core.Units;
+
+");
+        }
+
+        private void WriteEntity(EntityCodeReader.Details entity)
+        {
+            Dictionary<string, string> standardReplacements = new Dictionary<string, string>();
+            standardReplacements.Add("entitynamespace", entity.Namespace);
+            standardReplacements.Add("readerclassname", entity.EntityName + "EntityReader");
+            standardReplacements.Add("writerclassname", entity.EntityName + "EntityWriter");
+            standardReplacements.Add("propertyclassname", entity.EntityName + "EntityProperties");
+            standardReplacements.Add("entityname", entity.EntityName);
+            standardReplacements.Add("generatedattr", @"[System.CodeDom.Compiler.GeneratedCode(""Melmedex.Core.CodeGeneration"", ""0.0"")]");
+            if (entity.ClassDocSummary != null) {
+                standardReplacements.Add("entitydoc",
+                        entity.ClassDocSummary.Replace("<summary>", "").Replace("</summary>", ""));
+            }
+            else {
+                standardReplacements.Add("entitydoc", "");
+            }
+
+            StringTemplateFiller filler = new StringTemplateFiller(c_entityTemplate);
+            filler.Replace(standardReplacements);
+
+            foreach (EntityCodeReader.PropertyInfo propInfo in entity.Properties) {
+                AddPropertyMethods(propInfo, filler, standardReplacements);
+            }
+
+            // remove unused mark-up fields
+            filler.Replace("readonlygetters", "");
+            filler.Replace("staticgetsetmethods", "");
+            filler.Replace("writablegettersetters", "");
+			filler.Replace("propertynames", "");
+
+            _writer.Write(filler.ToString());
+        }
+
+        private void AddPropertyMethods(EntityCodeReader.PropertyInfo prop, StringTemplateFiller templ, Dictionary<string, string> standardReplacements)
+        {
+            Dictionary<string, string> props = new Dictionary<string, string>(standardReplacements);
+            props.Add("type", typeFor(prop.Type));
+            props.Add("name", prop.Name);
+            if (prop.DocString != null) {
+                props.Add("propertydoc", prop.DocString.Replace("<summary>", "").Replace("</summary>", ""));
+            }
+            else {
+                props.Add("propertydoc", "");
+            }
+
+            StringTemplateFiller getter = new StringTemplateFiller(c_readonlyGetterTemplate);
+            getter.Replace(props);
+            templ.InsertLineBefore("readonlygetters", getter.ToString());
+
+            StringTemplateFiller statics = new StringTemplateFiller(c_staticGetSetTemplate);
+            statics.Replace(props);
+            templ.InsertLineBefore("staticgetsetmethods", statics.ToString());
+
+            StringTemplateFiller settergetter = new StringTemplateFiller(c_writableProperty);
+            settergetter.Replace(props);
+            templ.InsertLineBefore("writablegettersetters", settergetter.ToString());
+
+            StringTemplateFiller propname = new StringTemplateFiller(c_propertyname);
+            propname.Replace(props);
+            templ.InsertLineBefore("propertynames", propname.ToString());
+
+        }
+
+        private void WriteFileFooter()
+        {
+        }
+
+
+        private string typeFor(string origType)
+        {
+            if (KnownTypeIdentifier.IsKnownType(origType)) {
+                return origType;
+            }
+            else {
+                // This probably means a tuple or a compound type with a lamba function init in it.
+                // We could dig in and look for types and then search harder for the definitions of those types,
+                // but for now we just punt to object and let them sort it out.
+                return "object";
+            }
+        }
+    }
+}
