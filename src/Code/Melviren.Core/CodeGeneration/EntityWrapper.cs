@@ -1,3 +1,4 @@
+using Melmedex.Core.CodeGeneration;
 using System;
 using System.Collections.Generic;
 using System.IO;
