@@ -293,7 +293,7 @@ namespace Melviren.Core.CodeGeneration
 				{
 					preprocessorIfStack.Pop();
 				}
-				if (preprocessorIfStack.Count > 0 && preprocessorIfStack.Peek() == PreProcessorDirectiveState.Disabled)
+				if (preprocessorIfStack.Contains(PreProcessorDirectiveState.Disabled))
 					state = ParseState.DisabledByPreprocessor;
 				else
 					state = ParseState.Normal;

@@ -168,6 +168,14 @@ namespace Melmedex.Core.CodeGeneration.Tests
     {
     }
 #endif
+#if false
+#if true
+    [Command]
+    public partial class NestedHiddenCommand
+    {
+    }
+#endif
+#endif
 }", @"//Do-not-preprocess-commands
 namespace N
 {

@@ -113,7 +113,7 @@ namespace Melmedex.Core.CodeGeneration
                     preprocessorIfStack.Pop();
                 }
                 
-                if(preprocessorIfStack.Count > 0 && preprocessorIfStack.Peek() == PreProcessorDirectiveState.Disabled)
+                if(preprocessorIfStack.Contains(PreProcessorDirectiveState.Disabled))
                 {
                     state = ParseState.DisabledByPreprocessor;
                 }

@@ -52,7 +52,7 @@ namespace Melmedex.Core.CodeGeneration
         private static Regex paramAttributeReturnValueSpecifierRE = new Regex(@"IsReturnValue\s*=\s*true");
         private static Regex optionalAttributeRE = new Regex(@"^\s*\[\s*Optional\s*\]");
         private static Regex magicIgnoreComment = new Regex(@"^\s*//Do-not-preprocess-commands");
-        private static Regex publishedAttributeRE = new Regex(@"^\s*\[\s*(\w.)*?Published\s*(?:\((.*)\))?\s*\]");
+        private static Regex publishedAttributeRE = new Regex(@"^\s*\[\s*(\w+\.)*?Published\s*(?:\((.*)\))?\s*\]");
         internal static Regex ContextOnlyInvokeRE = new Regex(@"(InvokeAndWait|InvokeAsync)\s*\(\s*[^ ]*IProtectedContext\s*context\s*\)");        
         #endregion
 
