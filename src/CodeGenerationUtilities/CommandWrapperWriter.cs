@@ -123,50 +123,50 @@ namespace Melmedex.Core.CodeGeneration
 
         private static void writeFluentInvokeAsync(TextWriter writer, CommandCodeReader.Details details)
         {
-            string arg1Type = details.IsQuery ? "Melmedex.Core.Commands.IQueryContext" : "Melmedex.Core.Commands.IProtectedContext";
-            StringBuilder constructor = new StringBuilder();
-            constructor.AppendFormat(
+            string contextType = details.IsQuery ? "Melmedex.Core.Commands.IQueryContext" : "Melmedex.Core.Commands.IProtectedContext";
+            StringBuilder method = new StringBuilder();
+            method.AppendFormat(
             "    /// <summary>Invokes the {0} command in the supplied\n", details.ClassName);
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// context, using the settings from the object on which\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// it is called.</summary>\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// <returns>A CommandAsyncResult object which can be used to\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// wait for the command to complete.</returns>\n");
-            constructor.AppendFormat(
-            "    public Melmedex.Core.Commands.CommandAsyncResult InvokeAsync({0} context)\n", arg1Type);
-            constructor.AppendFormat(
+            method.AppendFormat(
+            "    public Melmedex.Core.Commands.CommandAsyncResult InvokeAsync({0} context)\n", contextType);
+            method.AppendFormat(
             "    {{\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "        return context.InvokeAsync(Name, _args);\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    }}\n");
 
-            writer.Write(constructor.ToString());
+            writer.Write(method.ToString());
 
         }
         private static void writeFluentInvokeAndWait(TextWriter writer, CommandCodeReader.Details details)
         {
-            string arg1Type = details.IsQuery ? "Melmedex.Core.Commands.IQueryContext" : "Melmedex.Core.Commands.IProtectedContext";
-            StringBuilder constructor = new StringBuilder();
-            constructor.AppendFormat(
+            string contextType = details.IsQuery ? "Melmedex.Core.Commands.IQueryContext" : "Melmedex.Core.Commands.IProtectedContext";
+            StringBuilder method = new StringBuilder();
+            method.AppendFormat(
             "    /// <summary>Invokes the {0} command in the supplied\n", details.ClassName);
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// context, using the settings from the object on which\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    /// it is called, and waits for it to complete.</summary>\n");
-            constructor.AppendFormat(
-            "    public void InvokeAndWait({0} context)\n", arg1Type );
-            constructor.AppendFormat(
+            method.AppendFormat(
+            "    public void InvokeAndWait({0} context)\n", contextType );
+            method.AppendFormat(
             "    {{\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "        context.InvokeAsync(Name, _args).Wait();\n");
-            constructor.AppendFormat(
+            method.AppendFormat(
             "    }}\n");
 
-            writer.Write(constructor.ToString());
+            writer.Write(method.ToString());
 
         }
 

@@ -384,13 +384,13 @@ namespace Melmedex.Core.CodeGeneration
 
 
 
-        private static string combineArgs(string p, string p_2)
+        private static string combineArgs(string leading, string rest)
         {
             StringBuilder combined = new StringBuilder();
-            combined.Append(p);
-            if (p != "" && p_2 != "")
+            combined.Append(leading);
+            if (leading != "" && rest != "")
                 combined.Append(", ");
-            combined.Append(p_2);
+            combined.Append(rest);
             return combined.ToString();
         }
 

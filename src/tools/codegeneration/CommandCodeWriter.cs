@@ -164,36 +164,36 @@ namespace Melviren.Core.CodeGeneration {
 
     /// <summary> Write a fluent interface invoke method that uses the object itself to provide the arguments </summary>
     private static void writeFluentInvokes(TextWriter writer, CommandCodeReader.Details details, bool withProgressMonitor) {
-      var normalTemplate = new Dictionary<string, string>();
-      normalTemplate.Add("commandname", details.ClassName);
-      normalTemplate.Add("generatedattr", "[System.CodeDom.Compiler.GeneratedCode(\"Melviren.Core.CodeGeneration\", \"0\")]");
+      var replacements = new Dictionary<string, string>();
+      replacements.Add("commandname", details.ClassName);
+      replacements.Add("generatedattr", "[System.CodeDom.Compiler.GeneratedCode(\"Melviren.Core.CodeGeneration\", \"0\")]");
       var returnParam = findReturnValue(details);
       if (returnParam != null) {
-        normalTemplate.Add("returnargtype", returnParam.Type);
-        normalTemplate.Add("returnargname", returnParam.Name);
-        normalTemplate.Add("returntype", stripOutputType(returnParam.Type));
+        replacements.Add("returnargtype", returnParam.Type);
+        replacements.Add("returnargname", returnParam.Name);
+        replacements.Add("returntype", stripOutputType(returnParam.Type));
       }
-      normalTemplate.Add("contextinterface", details.IsQuery ? "Melviren.Core.Commands.IQueryContext" : "Melviren.Core.Commands.ICommandContext");
+      replacements.Add("contextinterface", details.IsQuery ? "Melviren.Core.Commands.IQueryContext" : "Melviren.Core.Commands.ICommandContext");
       if (withProgressMonitor) {
-        normalTemplate.Add("otherargs", "Melviren.Core.ProgressMonitoring.IProgressMonitor progressMonitor, ");
-        normalTemplate.Add("progresstoinvoke", "progressMonitor, ");
+        replacements.Add("otherargs", "Melviren.Core.ProgressMonitoring.IProgressMonitor progressMonitor, ");
+        replacements.Add("progresstoinvoke", "progressMonitor, ");
       } else {
-        normalTemplate.Add("otherargs", "");
-        normalTemplate.Add("progresstoinvoke", "");
+        replacements.Add("otherargs", "");
+        replacements.Add("progresstoinvoke", "");
       }
 
       var writeBlockFiller = new StringTemplateFiller(returnParam != null
         ? "    /// <summary>\r\n    /// Invokes the {commandname} command in the supplied\r\n    /// context, using the settings from the object on which\r\n    /// it is called, and waits for it to complete.\r\n    /// </summary>\r\n    {generatedattr}\r\n    public {returntype} InvokeAndWait({otherargs}{contextinterface} context)\r\n    {\r\n        if ({returnargname} == null)\r\n            Set{returnargname}(new {returnargtype}());\r\n        context.InvokeAsync({progresstoinvoke}this).Wait();\r\n        return {returnargname}.Get();\r\n    }\r\n"
         : "    /// <summary>\r\n    /// Invokes the {commandname} command in the supplied\r\n    /// context, using the settings from the object on which\r\n    /// it is called, and waits for it to complete.\r\n    /// </summary>\r\n    {generatedattr}\r\n    public void InvokeAndWait({otherargs}{contextinterface} context)\r\n    {\r\n        context.InvokeAsync({progresstoinvoke}this).Wait();\r\n    }\r\n"
       );
-      writeBlockFiller.Replace(normalTemplate);
+      writeBlockFiller.Replace(replacements);
       writer.Write(writeBlockFiller.ToString());
 
       writeBlockFiller = new StringTemplateFiller(returnParam != null
         ? "    /// <summary>\r\n    /// Invokes the {commandname} command in the supplied\r\n    /// context, using the settings from the object on which\r\n    /// it is called, and returns an output object which can\r\n    /// be used to wait for the command, or to retrieve the\r\n    /// return value.\r\n    /// </summary>\r\n    {generatedattr}\r\n    public {returnargtype} InvokeAsync({otherargs}{contextinterface} context)\r\n    {\r\n        if ({returnargname} == null)\r\n            Set{returnargname}(new {returnargtype}());\r\n        context.InvokeAsync({progresstoinvoke}this);\r\n        return {returnargname};\r\n    }\r\n"
         : "    /// <summary>\r\n    /// Invokes the {commandname} command in the supplied\r\n    /// context, using the settings from the object on which\r\n    /// it is called.\r\n    /// </summary>\r\n    {generatedattr}\r\n    public CommandAsyncResult InvokeAsync({otherargs}{contextinterface} context)\r\n    {\r\n        return context.InvokeAsync({progresstoinvoke}this);\r\n    }\r\n"
       );
-      writeBlockFiller.Replace(normalTemplate);
+      writeBlockFiller.Replace(replacements);
       writer.Write(writeBlockFiller.ToString());
     }
 
@@ -232,18 +232,18 @@ namespace Melviren.Core.CodeGeneration {
 
     /// <summary> Write the "Create" function for the fluent interface's type which takes in "required" parameters </summary>
     private static void writeFluentCreateWithArgs(TextWriter writer, CommandCodeReader.Details details, bool requiredOnly) {
-      var writer2 = new StringBuilder();
-      AssembleInvokeDoc(details, writer2, requiredOnly, false, false);
+      var create = new StringBuilder();
+      AssembleInvokeDoc(details, create, requiredOnly, false, false);
       var paramDecls = new StringBuilder();
       assembleInvokeParams(details, paramDecls, requiredOnly, null);
-      writer2.AppendLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melviren.Core.CodeGeneration\", \"0\")]");
-      writer2.AppendFormat("    public static {0} Create({1})\n", details.ClassName, paramDecls.ToString());
-      writer2.AppendFormat("    {{\n");
-      writer2.AppendFormat("      {0} cmd = new {0}();\n", details.ClassName);
-      assembleParamAssignments(new StringWriter(writer2), details, requiredOnly);
-      writer2.AppendFormat("      return cmd;\n", details.ClassName);
-      writer2.AppendFormat("    }}\n");
-      writer.Write(writer2);
+      create.AppendLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melviren.Core.CodeGeneration\", \"0\")]");
+      create.AppendFormat("    public static {0} Create({1})\n", details.ClassName, paramDecls.ToString());
+      create.AppendFormat("    {{\n");
+      create.AppendFormat("      {0} cmd = new {0}();\n", details.ClassName);
+      assembleParamAssignments(new StringWriter(create), details, requiredOnly);
+      create.AppendFormat("      return cmd;\n", details.ClassName);
+      create.AppendFormat("    }}\n");
+      writer.Write(create);
     }
 
 

@@ -104,10 +104,10 @@ namespace Melviren.Core.CodeGeneration
                     }
                 }
                 State = ParseState.LookingForClass;
-                Match m2d = dataEntityAttributeTerminatedRE.Match(line);
-                if (m2d.Success)
+                Match term = dataEntityAttributeTerminatedRE.Match(line);
+                if (term.Success)
                 {
-                    reader.PushBack(line.Substring(m2d.Length));
+                    reader.PushBack(line.Substring(term.Length));
                 }
                 return true;
             }
