@@ -328,8 +328,7 @@ namespace Melviren.Core.CodeGeneration {
     private static string stripOutputType(string type) {
       if (!type.StartsWith("Output<"))
         throw new ApplicationException("Invalid type " + type + " for return value");
-      string retval = type.Substring(7, type.Length - 8);
-      return retval;
+      return type.Substring(7, type.Length - 8);
     }
 
 
