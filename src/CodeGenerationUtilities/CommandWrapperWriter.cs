@@ -45,7 +45,7 @@ namespace Melmedex.Core.CodeGeneration
                     writer.Write(prefixLines(details.ClassDocSummary.Replace("<summary>", "").Replace("</summary>", ""), "  /// "));
                 }
                 writer.WriteLine("  /// </summary>");
-                writer.WriteLine("  [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+                writer.WriteLine("  " + Version.GeneratedCodeAttr);
                 writer.WriteLine("  public class " + GeneratedName(details)
                                     + " {");
                 writer.WriteLine("    /// <summary>");

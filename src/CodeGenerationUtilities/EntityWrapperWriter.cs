@@ -199,7 +199,7 @@ using Melmedex.Core.Units;
             standardReplacements.Add("writerclassname", entity.EntityName + "EntityWriter");
             standardReplacements.Add("propertyclassname", entity.EntityName + "EntityProperties");
             standardReplacements.Add("entityname", entity.EntityName);
-            standardReplacements.Add("generatedattr", @"[System.CodeDom.Compiler.GeneratedCode(""Melmedex.Core.CodeGeneration"", ""0.0"")]");
+            standardReplacements.Add("generatedattr", Version.GeneratedCodeAttr);
             if (entity.ClassDocSummary != null) {
                 standardReplacements.Add("entitydoc",
                         entity.ClassDocSummary.Replace("<summary>", "").Replace("</summary>", ""));

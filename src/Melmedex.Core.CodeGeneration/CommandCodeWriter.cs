@@ -61,17 +61,17 @@ namespace Melmedex.Core.CodeGeneration
                     writer.WriteLine("    /// A list of the argument names that have been set");
                     writer.WriteLine("    /// through a static Invoke call or arg setter calls.");
                     writer.WriteLine("    /// </summary>");
-                    writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+                    writer.WriteLine("    " + Version.GeneratedCodeAttr);
                     writer.WriteLine("    public System.Collections.Generic.IEnumerable<string> _SpecifiedArguments_ { get { return _argumentsList_; } set { _argumentsList_ = new System.Collections.Generic.List<string>(value); }}");
                     writer.WriteLine();
                     writer.WriteLine("    /// <summary>");
                     writer.WriteLine("    /// Indicates whether the arguments have been validated and stored in the parameter fields.");
                     writer.WriteLine("    /// </summary>");
-                    writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+                    writer.WriteLine("    " + Version.GeneratedCodeAttr);
                     writer.WriteLine("    public bool _IsArgListProcessed_ = false;");
                     writer.WriteLine();
                     writeGetDocumentation(writer, details);
-                    writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+                    writer.WriteLine("    " + Version.GeneratedCodeAttr);
                     writer.WriteLine("    private System.Collections.Generic.List<string> _arguments_ {");
                     writer.WriteLine("      get {");
                     writer.WriteLine("        if (_argumentsList_ == null)");
@@ -79,7 +79,7 @@ namespace Melmedex.Core.CodeGeneration
                     writer.WriteLine("        return _argumentsList_;");
                     writer.WriteLine("      }");
                     writer.WriteLine("    }");
-                    writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+                    writer.WriteLine("    " + Version.GeneratedCodeAttr);
                     writer.WriteLine("    private System.Collections.Generic.List<string> _argumentsList_ = null;");
                     writer.WriteLine("  }");
                     writer.WriteLine("}");
@@ -98,7 +98,7 @@ namespace Melmedex.Core.CodeGeneration
             writer.WriteLine("    /// name is passed, or the command/parameter has no documentation, the return");
             writer.WriteLine("    /// will be null.");
             writer.WriteLine("    /// </remarks>");
-            writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+            writer.WriteLine("    " + Version.GeneratedCodeAttr);
             writer.WriteLine("    public static string _GetDocumentation_(string paramName)");
             writer.WriteLine("    {");
             if (details.ClassDocSummary != null)
@@ -145,7 +145,7 @@ namespace Melmedex.Core.CodeGeneration
 			writer.WriteLine("    /// </param>");
 			writer.WriteLine("    /// <returns>The object on which the method was called, which now has the " + param.Name + " argument set.</returns>");
 			
-            writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]"); 
+            writer.WriteLine("    " + Version.GeneratedCodeAttr); 
 			var setter = new StringBuilder();
 			setter.AppendFormat("    public {0} Set{1}({2} new_{1})\n", className, param.Name, param.TypeDeclaration());
 			setter.AppendLine("    {");
@@ -160,7 +160,7 @@ namespace Melmedex.Core.CodeGeneration
 		{
 			var tmpltDict = new Dictionary<string, string>();
 			tmpltDict.Add("commandname", details.ClassName);
-            tmpltDict.Add("generatedattr", "[System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+            tmpltDict.Add("generatedattr", Version.GeneratedCodeAttr);
 			CommandParamInfo returnValArg = findReturnValue(details);
 			if (returnValArg != null) {
 				tmpltDict.Add("returnargtype", returnValArg.Type);
@@ -261,7 +261,7 @@ namespace Melmedex.Core.CodeGeneration
 
 			doc.AppendLine("    /// </summary>");
 			doc.AppendFormat("    /// <returns>The new command object, with no fields set.</returns>\n");
-			doc.AppendLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]"); 
+			doc.AppendLine("    " + Version.GeneratedCodeAttr); 
 			doc.AppendFormat("    public static {0} Create()\n", details.ClassName);
 			doc.AppendFormat("    {{\n");
 			doc.AppendFormat("        return new {0}();\n", details.ClassName);
@@ -276,7 +276,7 @@ namespace Melmedex.Core.CodeGeneration
 			AssembleInvokeDoc(details, null, doc, requiredOnly, InvokeStyles.None);
 			var args = new StringBuilder();
 			assembleInvokeParams(details, args, requiredOnly);
-			doc.AppendLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]"); 
+			doc.AppendLine("    " + Version.GeneratedCodeAttr); 
 			doc.AppendFormat("    public static {0} Create({1})\n", details.ClassName, args.ToString());
 			doc.AppendFormat("    {{\n");
 			doc.AppendFormat("      {0} cmd = new {0}();\n", details.ClassName);
@@ -328,7 +328,7 @@ namespace Melmedex.Core.CodeGeneration
 
                 writer.Write(doc.ToString());
             }
-            writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]");
+            writer.WriteLine("    " + Version.GeneratedCodeAttr);
             if (details.PublishedAttributeText != null)
                 writer.WriteLine(details.PublishedAttributeText);
             StringBuilder args = new StringBuilder();
@@ -466,7 +466,7 @@ namespace Melmedex.Core.CodeGeneration
 			string returnType = "void";
 			if (returnValArg != null)
 				returnType = stripOutputType(returnValArg.Type);
-			writer.WriteLine("    [System.CodeDom.Compiler.GeneratedCode(\"Melmedex.Core.CodeGeneration\", \"0.0\")]"); 
+			writer.WriteLine("    " + Version.GeneratedCodeAttr); 
             if (details.PublishedAttributeText != null)
                 writer.WriteLine(details.PublishedAttributeText);
             writer.WriteLine("    public static " + returnType + " InvokeAndWait(" + combineArgs(leadingArgs(details, options), args.ToString()) + ") {");
