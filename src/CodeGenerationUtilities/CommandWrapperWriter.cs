@@ -10,7 +10,7 @@ namespace Melmedex.Core.CodeGeneration
     public sealed class CommandWrapperWriter 
     {
         /// <summary>
-        /// Generate type names for the classes we will write with cecomand wrappers.  
+        /// Generate type names for the classes we will write with command wrappers.  
         /// These names get reused in several methods. 
         /// </summary>
         /// <param name="details"></param>
@@ -36,7 +36,7 @@ namespace Melmedex.Core.CodeGeneration
 
                 writer.WriteLine("namespace " + details.Namespace + " {");
 
-                // Emit the class so that we have an indication of what commands show up where. 'Invoker' is a stand-in word.
+                // Emit the class so that we have an indication of what commands show up where.
 
                 writer.WriteLine("  /// <summary>");
                 writer.WriteLine("  /// Helper class to invoke the {0} command.", details.CommandName);

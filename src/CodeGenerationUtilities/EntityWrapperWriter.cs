@@ -265,7 +265,7 @@ using Melmedex.Core.Units;
                 return origType;
             }
             else {
-                // This probably means a tuple or a compound type with a lamba function init in it.
+                // This probably means a tuple or a compound type with a lambda function in it.
                 // We could dig in and look for types and then search harder for the definitions of those types,
                 // but for now we just punt to object and let them sort it out.
                 return "object";
